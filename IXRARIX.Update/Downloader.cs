@@ -25,7 +25,7 @@ namespace IXRARIX.Update
 
         public List<DownloadFile> Files { get { return m_files; } }
         public DownloadFile CurrentFile { get { return m_currentFile; } }
-        public bool IsBusy { get { return m_busy; } }
+        public bool IsBusy { get { return m_worker.IsBusy; } }
         public bool IsPaused { get { return m_paused; } }
         // Products check their setup files relative to the current directory, so files go there...
         public string LocalDirectory { get { return Directory.GetCurrentDirectory(); } }
@@ -37,7 +37,6 @@ namespace IXRARIX.Update
             m_resumed.Set();
             m_finished.Reset();
             m_currentFile = m_files.Count > 0 ? m_files[0] : null;
-            m_busy = true;
             m_worker.RunWorkerAsync();
             OnEvent(StateChanged);
         }
@@ -59,7 +58,7 @@ namespace IXRARIX.Update
         // Returns once the file being written is closed, so that it can be deleted right after...
         public void Stop()
         {
-            if (m_busy)
+            if (m_worker.IsBusy)
             {
                 m_stopping = true;
                 m_resumed.Set();
@@ -158,7 +157,6 @@ namespace IXRARIX.Update
 
         private void workerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            m_busy = false;
             m_paused = false;
             OnEvent(StateChanged);
             // A stopped run raises no Completed...
@@ -181,7 +179,6 @@ namespace IXRARIX.Update
         private DownloadFile m_currentFile;
         private ManualResetEvent m_resumed = new ManualResetEvent(true);
         private ManualResetEvent m_finished = new ManualResetEvent(true);
-        private volatile bool m_busy;
         private volatile bool m_paused;
         private volatile bool m_stopping;
     }
