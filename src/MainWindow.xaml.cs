@@ -273,7 +273,9 @@ namespace IXRARIX.Core
             string callStack, String company, String engineer)
         {
             var client = new System.Net.Mail.SmtpClient("mail.updates-vendor.example");
-            client.Credentials = new System.Net.NetworkCredential("crash-report", "<SMTP_PASSWORD>");
+            // The mail account's password is set where the program is installed, in NorneLor.exe.config.
+            client.Credentials = new System.Net.NetworkCredential("crash-report",
+                System.Configuration.ConfigurationManager.AppSettings["SmtpPassword"]);
             client.EnableSsl = true;
 
             String crashAddress = "crash-report@updates-vendor.example";
