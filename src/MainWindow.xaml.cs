@@ -306,11 +306,11 @@ namespace IXRARIX.Core
             int strLength = callStack.Length;
             if (strLength > 750)
                 strLength = 750;
-            // Remove keeps the first strLength characters, so the body carries at most 750
+            // Substring keeps the first strLength characters, so the body carries at most 750
             // characters of stack; a 2000-character stack is cut to 750, and a shorter one is kept
-            // whole because strLength then equals its length. An empty stack skips Remove and
+            // whole because strLength then equals its length. An empty stack skips Substring and
             // passes through unchanged.
-            String shortCallStack = strLength >0 ? callStack.Remove(strLength) : callStack;
+            String shortCallStack = strLength >0 ? callStack.Substring(0, strLength) : callStack;
             System.Text.StringBuilder body = new System.Text.StringBuilder();
             body.AppendFormat("{0}\n\n {1}", osString,shortCallStack);
             message.Body = body.ToString();
