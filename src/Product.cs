@@ -143,7 +143,11 @@ namespace NorneLor
         {
             m_installedVersion = sIV;
             m_status = ProductStatus.Current;
-            if (-1 == m_installedVersion.CompareTo(m_availableVersion))
+            // Versions such as 9.0 and 10.0 compare by number; text that is no version compares as text.
+            Version installed, available;
+            int order = (Version.TryParse(m_installedVersion, out installed) && Version.TryParse(m_availableVersion, out available))
+                ? installed.CompareTo(available) : m_installedVersion.CompareTo(m_availableVersion);
+            if (-1 == order)
             {
                 m_status = ProductStatus.Old;
             }
