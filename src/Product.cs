@@ -18,10 +18,10 @@ namespace NorneLor
             m_name = _fields[2].Trim();
             m_installedVersion = "";
             m_status = ProductStatus.Trial;
-            m_availableVersion = _fields[1].Trim(); ;
+            m_availableVersion = _fields[1].Trim();
             m_setupFile = "http://www.updates.example/ftp/install/" + _fields[3].Trim();
 
-            string sFile = (string)(_fields[3]);
+            string sFile = _fields[3];
             string[] tmpA = sFile.Split(new char[] { '/', '\\' });
             if (tmpA.Length >= 2)
             {
