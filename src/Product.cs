@@ -22,10 +22,10 @@ namespace NorneLor
             m_setupFile = "http://www.updates.example/ftp/install/" + _fields[3].Trim();
 
             string sFile = _fields[3];
-            string[] tmpA = sFile.Split(new char[] { '/', '\\' });
-            if (tmpA.Length >= 2)
+            string[] pathParts = sFile.Split(new char[] { '/', '\\' });
+            if (pathParts.Length >= 2)
             {
-                m_localSetupFile = tmpA[1].Trim();
+                m_localSetupFile = pathParts[1].Trim();
             }
             else
             {
