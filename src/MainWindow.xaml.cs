@@ -301,7 +301,7 @@ namespace IXRARIX.Core
 
             // message body from call stack + Operating System
             OperatingSystem os = Environment.OSVersion;
-            String osString = String.Format("Operating System: {0}", os.VersionString.ToString());
+            String osString = String.Format("Operating System: {0}", os.VersionString);
 
             int strLength = callStack.Length;
             if (strLength > 750)
